@@ -181,6 +181,7 @@ public partial class TaskCommentsPanel : UserControl
         CommentBox.CaretIndex = offset + emoji.Length;
         CommentBox.Focus();
         EmojiPopup.IsOpen = false;
+        EmojiRecentStore.Add(emoji);
     }
 
     private void AddIfMissing(TaskCommentDto comment)
