@@ -116,7 +116,7 @@ public sealed partial class BoardStore
         {
             u.DisplayName = name;
             u.StatusMessage = string.IsNullOrWhiteSpace(request.StatusMessage) ? null : request.StatusMessage.Trim();
-            u.PresenceStatus = string.IsNullOrWhiteSpace(request.PresenceStatus) ? "Online" : request.PresenceStatus.Trim();
+            u.PresenceStatus = OrDefault(request.PresenceStatus, "Online");
         });
     });
 

@@ -21,7 +21,7 @@ public sealed partial class BoardStore
             Name = Required(request.Name, "Project name is required."),
             Description = request.Description?.Trim() ?? "",
             AccentHex = Accent(request.AccentHex),
-            ProjectType = string.IsNullOrWhiteSpace(request.ProjectType) ? "General" : request.ProjectType.Trim(),
+            ProjectType = OrDefault(request.ProjectType, "General"),
             SortOrder = _projects.Count(p => p.WorkspaceId == workspaceId)
         };
         _projects.Add(project);
@@ -37,7 +37,7 @@ public sealed partial class BoardStore
         project.Name = Required(request.Name, "Project name is required.");
         project.Description = request.Description?.Trim() ?? "";
         project.AccentHex = Accent(request.AccentHex);
-        project.ProjectType = string.IsNullOrWhiteSpace(request.ProjectType) ? "General" : request.ProjectType.Trim();
+        project.ProjectType = OrDefault(request.ProjectType, "General");
         return ToDto(project);
     });
 
@@ -160,7 +160,7 @@ public sealed partial class BoardStore
             ColumnId = columnId,
             Title = Required(request.Title, "Task title is required."),
             Description = request.Description,
-            Priority = string.IsNullOrWhiteSpace(request.Priority) ? "Normal" : request.Priority.Trim(),
+            Priority = OrDefault(request.Priority, "Normal"),
             DueAtUtc = request.DueAtUtc,
             SortOrder = NextTaskOrder(columnId)
         };
@@ -177,7 +177,7 @@ public sealed partial class BoardStore
                      ?? throw Invalid("The column must belong to the task's project.");
         task.Title = Required(request.Title, "Task title is required.");
         task.Description = request.Description;
-        task.Priority = string.IsNullOrWhiteSpace(request.Priority) ? "Normal" : request.Priority.Trim();
+        task.Priority = OrDefault(request.Priority, "Normal");
         task.DueAtUtc = request.DueAtUtc;
         var moved = column.Id != task.ColumnId;
         if (moved)

@@ -157,7 +157,7 @@ public sealed partial class BoardStore
     {
         ProjectFor(userId, projectId, CanEdit);
         var attachment = new Attachment(Guid.NewGuid(), projectId, taskId, Required(Path.GetFileName(fileName), "The file needs a name."),
-            string.IsNullOrWhiteSpace(contentType) ? "application/octet-stream" : contentType, bytes, userId, Now);
+            OrDefault(contentType, "application/octet-stream"), bytes, userId, Now);
         _attachments.Add(attachment);
         _activity.Add(new Activity(Guid.NewGuid(), projectId, taskId, "FileUploaded", attachment.FileName, $"{bytes.Length} bytes", userId, Now));
         return ToDto(attachment);
@@ -219,7 +219,7 @@ public sealed partial class BoardStore
         var note = new Note
         {
             ProjectId = projectId,
-            Title = string.IsNullOrWhiteSpace(request.Title) ? "Untitled note" : request.Title.Trim(),
+            Title = OrDefault(request.Title, "Untitled note"),
             Content = request.Content ?? "",
             CreatedBy = userId,
             UpdatedBy = userId,
@@ -240,7 +240,7 @@ public sealed partial class BoardStore
     public ProjectNoteDto UpdateNote(Guid userId, Guid noteId, UpdateProjectNoteRequest request) => Locked(() =>
     {
         var note = NoteFor(userId, noteId);
-        note.Title = string.IsNullOrWhiteSpace(request.Title) ? "Untitled note" : request.Title.Trim();
+        note.Title = OrDefault(request.Title, "Untitled note");
         note.Content = request.Content ?? "";
         note.UpdatedBy = userId;
         note.UpdatedAtUtc = Now;

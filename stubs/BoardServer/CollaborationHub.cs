@@ -25,11 +25,11 @@ public sealed class CollaborationHub(BoardStore store) : Hub
         await base.OnDisconnectedAsync(exception);
     }
 
-    private async Task JoinAsync(string kind, Guid id)
+    private static async Task RefusalsToCallerAsync(Func<Task> action)
     {
         try
         {
-            await Groups.AddToGroupAsync(Context.ConnectionId, store.GroupFor(UserId, kind, id));
+            await action();
         }
         catch (BoardException ex)
         {
@@ -37,6 +37,9 @@ public sealed class CollaborationHub(BoardStore store) : Hub
             throw new HubException(ex.Message);
         }
     }
+
+    private Task JoinAsync(string kind, Guid id)
+        => RefusalsToCallerAsync(() => Groups.AddToGroupAsync(Context.ConnectionId, store.GroupFor(UserId, kind, id)));
 
     public Task JoinWorkspace(Guid workspaceId) => JoinAsync("workspace", workspaceId);
 
@@ -50,18 +53,8 @@ public sealed class CollaborationHub(BoardStore store) : Hub
         await Clients.Group(BoardStore.PresenceGroup(workspaceId)).SendAsync("PresenceChanged", store.Presence(workspaceId));
     }
 
-    private async Task TypingAsync(string scope, Guid id, bool isTyping, string group)
-    {
-        try
-        {
-            var typing = store.Typing(UserId, scope, id, isTyping);
-            await Clients.OthersInGroup(group).SendAsync("TypingChanged", typing);
-        }
-        catch (BoardException ex)
-        {
-            throw new HubException(ex.Message);
-        }
-    }
+    private Task TypingAsync(string scope, Guid id, bool isTyping, string group)
+        => RefusalsToCallerAsync(() => Clients.OthersInGroup(group).SendAsync("TypingChanged", store.Typing(UserId, scope, id, isTyping)));
 
     public Task SetWorkspaceTyping(Guid workspaceId, bool isTyping)
         => TypingAsync("Workspace", workspaceId, isTyping, BoardStore.WorkspaceGroup(workspaceId));
@@ -69,7 +62,7 @@ public sealed class CollaborationHub(BoardStore store) : Hub
     public Task SetProjectTyping(Guid projectId, bool isTyping)
         => TypingAsync("Project", projectId, isTyping, BoardStore.ProjectGroup(projectId));
 
-    /// <summary>The user's own group holds only their connections, so "others" is every one of them.</summary>
+    /// <summary>Reaches every connection of the other user.</summary>
     public Task SetDirectTyping(Guid otherUserId, bool isTyping)
         => TypingAsync("Direct", otherUserId, isTyping, BoardStore.UserGroup(otherUserId));
 }
