@@ -48,7 +48,7 @@ public sealed partial class BoardStore
         Send(WorkspaceGroup(WorkspaceOf(task)), "TaskCommentCreated", dto);
         foreach (var assignee in task.Assignees.Where(id => id != userId))
             Notify(assignee, userId, task, "TaskComment", $"New comment on {task.Title}", $"{dto.DisplayName}: {dto.Body}");
-        _activity.Add(new Activity(Guid.NewGuid(), task.ProjectId, task.Id, "CommentAdded", task.Title, dto.Body, userId, Now));
+        Record(userId, task, "CommentAdded", dto.Body);
         return dto;
     });
 
@@ -63,7 +63,7 @@ public sealed partial class BoardStore
         var task = TaskFor(userId, taskId);
         var workspace = _workspaces.First(w => w.Id == WorkspaceOf(task));
         return new TaskReadinessDto(
-            workspace.Members.Keys.Select(id => MemberDto(workspace, id)).ToList(),
+            MemberDtos(workspace),
             task.Assignees.Select(UserById).Select(u => new TaskAssigneeDto(u.Id, u.DisplayName, u.AvatarData)).ToList(),
             _labels.Where(l => l.ProjectId == task.ProjectId).OrderBy(l => l.SortOrder).Select(ToDto).ToList(),
             task.LabelIds.ToList(),

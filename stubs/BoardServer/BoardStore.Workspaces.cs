@@ -48,7 +48,7 @@ public sealed partial class BoardStore
     {
         var workspace = Member(userId, workspaceId);
         return new WorkspacePeopleDto(
-            workspace.Members.Keys.Select(id => MemberDto(workspace, id)).ToList(),
+            MemberDtos(workspace),
             _emailInvites.Where(i => i.WorkspaceId == workspaceId)
                 .Select(i => new WorkspaceInviteDto(i.Id, i.WorkspaceId, i.Email, i.Role, i.Status, i.CreatedAtUtc, i.AcceptedAtUtc)).ToList(),
             CanManage(Capabilities(workspace.Members[userId]))
@@ -143,18 +143,14 @@ public sealed partial class BoardStore
         return ToDto(workspace, userId);
     });
 
-    public WorkspaceRoleLabelsDto GetRoleLabels(Guid userId, Guid workspaceId) => Locked(() =>
-    {
-        var labels = Member(userId, workspaceId).RoleLabels;
-        return new WorkspaceRoleLabelsDto(labels[0], labels[1], labels[2], labels[3]);
-    });
+    public WorkspaceRoleLabelsDto GetRoleLabels(Guid userId, Guid workspaceId) => Locked(() => RoleLabelsDto(Member(userId, workspaceId)));
 
     public WorkspaceRoleLabelsDto UpdateRoleLabels(Guid userId, Guid workspaceId, UpdateWorkspaceRoleLabelsRequest request) => Locked(() =>
     {
         var workspace = Member(userId, workspaceId, CanManage);
         string[] labels = [request.Owner, request.Admin, request.Member, request.Viewer];
         workspace.RoleLabels = labels.Select(l => Required(l, "Every role needs a label.")).ToArray();
-        return new WorkspaceRoleLabelsDto(workspace.RoleLabels[0], workspace.RoleLabels[1], workspace.RoleLabels[2], workspace.RoleLabels[3]);
+        return RoleLabelsDto(workspace);
     });
 
     public void TransferOwnership(Guid userId, Guid workspaceId, TransferWorkspaceOwnershipRequest request) => Locked(() =>
