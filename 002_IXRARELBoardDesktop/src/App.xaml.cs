@@ -56,7 +56,7 @@ public partial class App : Application
         window.ContentRendered += DesktopStartup.CloseSplash;
         window.Closed += (_, _) =>
         {
-            if (window.SignedOut) ShowSignIn(settings);
+            if (window.SignedOut) ShowSignIn(ClientSettings.Load());
             else Shutdown();
         };
         MainWindow = window;

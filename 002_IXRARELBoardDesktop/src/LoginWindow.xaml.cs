@@ -41,6 +41,7 @@ public partial class LoginWindow : Window
         StatusText.Text = string.Empty;
         DiscordSignInButton.IsEnabled = false;
         SignInButton.IsEnabled = false;
+        RegisterButton.IsEnabled = false;
 
         try
         {
@@ -112,8 +113,7 @@ public partial class LoginWindow : Window
         }
         catch (OperationCanceledException)
         {
-            // The foreground stays Gainsboro from the waiting message, so the timeout text is not
-            // shown in red.
+            StatusText.Foreground = Brushes.IndianRed;
             StatusText.Text = "Discord sign-in timed out. Try again.";
         }
         catch (Exception ex)
@@ -125,6 +125,7 @@ public partial class LoginWindow : Window
         {
             DiscordSignInButton.IsEnabled = true;
             SignInButton.IsEnabled = true;
+            RegisterButton.IsEnabled = true;
         }
     }
 
@@ -132,6 +133,7 @@ public partial class LoginWindow : Window
     {
         StatusText.Text = "";
         SignInButton.IsEnabled = false;
+        RegisterButton.IsEnabled = false;
 
         try
         {
@@ -168,9 +170,8 @@ public partial class LoginWindow : Window
         }
         finally
         {
-            // The Register button is never disabled here, so it stays clickable while a request is
-            // in flight.
             SignInButton.IsEnabled = true;
+            RegisterButton.IsEnabled = true;
         }
     }
 }

@@ -56,15 +56,17 @@ public partial class MainWindow : Window
     {
         if (SelectedWorkspace is not { } workspace) return;
         StatusText.Text = string.Empty;
-        _settings.LastWorkspaceId = workspace.Id;
-        _settings.Save();
+        // client.json is read afresh, as the profile window saves it while this window is open.
+        var settings = ClientSettings.Load();
+        settings.LastWorkspaceId = workspace.Id;
+        settings.Save();
         ShowBoard(null);
 
         try
         {
             // The last project is reopened only while it still belongs to this workspace.
             var projects = await _api.GetProjectsAsync(workspace.Id);
-            if (projects.Any(p => p.Id == _settings.LastProjectId)) await OpenProjectAsync(_settings.LastProjectId!.Value);
+            if (projects.Any(p => p.Id == settings.LastProjectId)) await OpenProjectAsync(settings.LastProjectId!.Value);
             await ConnectRealtimeAsync(workspace.Id);
         }
         catch (Exception ex)
@@ -97,8 +99,9 @@ public partial class MainWindow : Window
         var board = await _api.GetBoardAsync(projectId);
         if (board is null) return;
         ShowBoard(board);
-        _settings.LastProjectId = projectId;
-        _settings.Save();
+        var settings = ClientSettings.Load();
+        settings.LastProjectId = projectId;
+        settings.Save();
     }
 
     private void ShowBoard(BoardSnapshotDto? board)
@@ -290,7 +293,7 @@ public partial class MainWindow : Window
             // The session is forgotten here even when the server cannot be reached.
         }
 
-        _settings.ClearAuth();
+        ClientSettings.Load().ClearAuth();
         SignedOut = true;
         Close();
     }

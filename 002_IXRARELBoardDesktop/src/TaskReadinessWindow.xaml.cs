@@ -54,7 +54,7 @@ public partial class TaskReadinessWindow : Window
     /// Each row is saved in turn with its index as its position. If one call fails, the remaining
     /// rows are not sent.
     /// </summary>
-    private async void SaveChecklist_Click(object sender,RoutedEventArgs e){try{for(var i=0;i<_checklist.Count;i++){var row=_checklist[i];await _api.UpdateChecklistItemAsync(new TaskChecklistItemDto(row.Id,_task.Id,row.Text,row.IsCompleted,i,row.CreatedAtUtc,DateTimeOffset.UtcNow));}Changed=true;StatusText.Text="Checklist saved.";await ReloadAsync();}catch(Exception ex){StatusText.Text=ex.Message;}}
+    private async void SaveChecklist_Click(object sender,RoutedEventArgs e){try{for(var i=0;i<_checklist.Count;i++){var row=_checklist[i];await _api.UpdateChecklistItemAsync(new TaskChecklistItemDto(row.Id,_task.Id,row.Text,row.IsCompleted,i,row.CreatedAtUtc,DateTimeOffset.UtcNow));}Changed=true;await ReloadAsync();StatusText.Text="Checklist saved.";}catch(Exception ex){StatusText.Text=ex.Message;}}
     private async void DeleteChecklist_Click(object sender,RoutedEventArgs e){if(ChecklistList.SelectedItem is not ChecklistRow row)return;try{await _api.DeleteChecklistItemAsync(row.Id);Changed=true;await ReloadAsync();}catch(Exception ex){StatusText.Text=ex.Message;}}
     private async void UploadAttachment_Click(object sender,RoutedEventArgs e)
     {
