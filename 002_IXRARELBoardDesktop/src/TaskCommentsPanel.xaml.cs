@@ -126,7 +126,8 @@ public partial class TaskCommentsPanel : UserControl
 
     private async Task SendAsync()
     {
-        if (!_canComment || _api is null) return;
+        // Send stays disabled while a comment is posted, so Enter then does not post it twice.
+        if (!_canComment || _api is null || !SendButton.IsEnabled) return;
         var text = CommentBox.Text.Trim();
         // Whitespace-only input is ignored and left in the box; the sent text is trimmed at both
         // ends.

@@ -26,20 +26,24 @@ public partial class TaskReadinessWindow : Window
             // reload.
             StatusText.Text=string.Empty;
             var d=await _api.GetTaskReadinessAsync(_task.Id);
+            // Unsaved ticks and checklist edits outlive the reload while the server still holds the
+            // values they were made on; after a save it holds the saved ones, and those show.
+            var ticks=AssigneeItems.Items.OfType<System.Windows.Controls.CheckBox>().Concat(LabelItems.Items.OfType<System.Windows.Controls.CheckBox>()).Select(b=>b.Tag switch{SelectionRow r=>(r.Id,Loaded:r.IsSelected,Ticked:b.IsChecked==true),LabelSelectionRow l=>(l.Label.Id,Loaded:l.IsSelected,Ticked:b.IsChecked==true),_=>default}).Where(t=>t.Loaded!=t.Ticked).ToDictionary(t=>t.Id,t=>t.Loaded);
+            var edits=_checklist.ToDictionary(row=>row.Id);
             // An available person starts ticked only if their user id appears among the current
             // assignees.
             _assignees.Clear(); foreach(var person in d.AvailableAssignees) _assignees.Add(new SelectionRow(person.UserId,person.DisplayName,d.Assignees.Any(x=>x.UserId==person.UserId)));
             // Each checkbox's Tag holds its row. The save handlers read the id from it, and the
             // dirty check reads the IsSelected value that was loaded.
-            AssigneeItems.Items.Clear(); foreach(var a in _assignees) AssigneeItems.Items.Add(new System.Windows.Controls.CheckBox{Content=a.Name,IsChecked=a.IsSelected,Tag=a,Margin=new Thickness(0,0,0,7)});
+            AssigneeItems.Items.Clear(); foreach(var a in _assignees) AssigneeItems.Items.Add(new System.Windows.Controls.CheckBox{Content=a.Name,IsChecked=ticks.TryGetValue(a.Id,out var was)&&was==a.IsSelected?!was:a.IsSelected,Tag=a,Margin=new Thickness(0,0,0,7)});
             // A label starts ticked when its id is in the task's selected label ids.
             _labels.Clear(); foreach(var label in d.ProjectLabels) _labels.Add(new LabelSelectionRow(label,d.SelectedLabelIds.Contains(label.Id)));
-            RebuildLabels();
-            _checklist.Clear(); foreach(var item in d.Checklist) _checklist.Add(new ChecklistRow(item));
+            RebuildLabels(ticks);
+            _checklist.Clear(); foreach(var item in d.Checklist){var row=new ChecklistRow(item);if(edits.TryGetValue(item.Id,out var old)&&old.OriginalText==item.Text&&old.OriginalIsCompleted==item.IsCompleted){row.Text=old.Text;row.IsCompleted=old.IsCompleted;}_checklist.Add(row);}
             _attachments.Clear(); foreach(var a in d.Attachments) _attachments.Add(a);
         }catch(Exception ex){StatusText.Text=ex.Message;}
     }
-    private void RebuildLabels(){LabelItems.Items.Clear();foreach(var l in _labels)LabelItems.Items.Add(new System.Windows.Controls.CheckBox{Content=$"{l.Label.Name}  ({l.Label.AccentHex})",IsChecked=l.IsSelected,Tag=l,Margin=new Thickness(0,0,0,7)});}
+    private void RebuildLabels(Dictionary<Guid,bool> ticks){LabelItems.Items.Clear();foreach(var l in _labels)LabelItems.Items.Add(new System.Windows.Controls.CheckBox{Content=$"{l.Label.Name}  ({l.Label.AccentHex})",IsChecked=ticks.TryGetValue(l.Label.Id,out var was)&&was==l.IsSelected?!was:l.IsSelected,Tag=l,Margin=new Thickness(0,0,0,7)});}
     private async void SaveAssignees_Click(object sender,RoutedEventArgs e){try{var ids=new List<Guid>();foreach(var b in AssigneeItems.Items.OfType<System.Windows.Controls.CheckBox>())if(b.Tag is SelectionRow r&&b.IsChecked==true)ids.Add(r.Id);await _api.UpdateTaskAssigneesAsync(_task.Id,ids);Changed=true;await ReloadAsync();StatusText.Text="Assignees saved.";}catch(Exception ex){StatusText.Text=ex.Message;}}
     /// <summary>
     /// A blank name is rejected. The accent is sent trimmed as typed, even when blank.
@@ -114,6 +118,10 @@ public partial class TaskReadinessWindow : Window
                 var accent=string.IsNullOrWhiteSpace(NewLabelAccentBox.Text)?"#A735FF":NewLabelAccentBox.Text.Trim();
                 var label=await _api.CreateProjectLabelAsync(_project.Id,NewLabelNameBox.Text.Trim(),accent);
                 labelIds.Add(label.Id);
+                // The created label stays as a ticked box and leaves the name box, so a retry after a
+                // later failure sends it again without creating it twice.
+                NewLabelNameBox.Clear();
+                LabelItems.Items.Add(new System.Windows.Controls.CheckBox{Content=$"{label.Name}  ({label.AccentHex})",IsChecked=true,Tag=new LabelSelectionRow(label,false),Margin=new Thickness(0,0,0,7)});
             }
             await _api.UpdateTaskAssigneesAsync(_task.Id,assigneeIds);
             // Distinct keeps duplicate ids out of the request.

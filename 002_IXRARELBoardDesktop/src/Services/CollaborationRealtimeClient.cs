@@ -54,11 +54,11 @@ public sealed class CollaborationRealtimeClient : IAsyncDisposable
             return Task.CompletedTask;
         };
         // Rejoins before reporting "Connected", so listeners see that status only once group
-        // membership is restored.
+        // membership is restored; a group that could not be rejoined is reported instead.
         _connection.Reconnected += async _ =>
         {
-            await RejoinSubscriptionsAsync();
-            StatusChanged?.Invoke("Connected");
+            var error = await RejoinSubscriptionsAsync();
+            StatusChanged?.Invoke(error is null ? "Connected" : $"Connected without some live updates: {error.Message}");
         };
         _connection.Closed += _ =>
         {
@@ -116,7 +116,7 @@ public sealed class CollaborationRealtimeClient : IAsyncDisposable
     public Task SetDirectTypingAsync(Guid otherUserId, bool isTyping, CancellationToken cancellationToken = default)
         => _connection.InvokeAsync("SetDirectTyping", otherUserId, isTyping, cancellationToken);
 
-    private async Task RejoinSubscriptionsAsync()
+    private async Task<Exception?> RejoinSubscriptionsAsync()
     {
         Guid[] workspaces;
         Guid[] projects;
@@ -132,18 +132,20 @@ public sealed class CollaborationRealtimeClient : IAsyncDisposable
             tasks = _joinedTasks.ToArray();
         }
 
-        // The first failing join aborts the rest; the error is swallowed so the Reconnected
-        // handler still reports "Connected".
-        try
+        // Each join is tried on its own, so one refusal does not leave the rest unjoined; the last
+        // error is returned for the status.
+        Exception? error = null;
+        async Task RejoinAsync(string method, Guid id)
         {
-            foreach (var id in presence) await _connection.InvokeAsync("JoinPresence", id);
-            foreach (var id in workspaces) await _connection.InvokeAsync("JoinWorkspace", id);
-            foreach (var id in projects) await _connection.InvokeAsync("JoinProject", id);
-            foreach (var id in tasks) await _connection.InvokeAsync("JoinTask", id);
+            try { await _connection.InvokeAsync(method, id); }
+            catch (Exception ex) { error = ex; }
         }
-        catch
-        {
-        }
+
+        foreach (var id in presence) await RejoinAsync("JoinPresence", id);
+        foreach (var id in workspaces) await RejoinAsync("JoinWorkspace", id);
+        foreach (var id in projects) await RejoinAsync("JoinProject", id);
+        foreach (var id in tasks) await RejoinAsync("JoinTask", id);
+        return error;
     }
 
     public async ValueTask DisposeAsync()

@@ -108,9 +108,10 @@ public sealed class ProjectLocalState
     /// <summary>
     /// The JSON notes file wins over the plain text file. When only text exists and is non-blank,
     /// it becomes one "Imported note" and is saved as JSON, so the import happens once. Any read or
-    /// parse failure returns an empty list.
+    /// parse failure returns an empty list, or throws for a change, which would save that list over
+    /// the notes it could not read.
     /// </summary>
-    public IReadOnlyList<ProjectNoteEntry> LoadNoteEntries(Guid projectId)
+    public IReadOnlyList<ProjectNoteEntry> LoadNoteEntries(Guid projectId, bool forChange = false)
     {
         var path = GetNotesJsonPath(projectId);
         try
@@ -138,7 +139,7 @@ public sealed class ProjectLocalState
                 return imported;
             }
         }
-        catch
+        catch when (!forChange)
         {
         }
 
@@ -150,7 +151,7 @@ public sealed class ProjectLocalState
     /// </summary>
     public ProjectNoteEntry AddNote(Guid projectId, string title = "Untitled note")
     {
-        var notes = LoadNoteEntries(projectId).ToList();
+        var notes = LoadNoteEntries(projectId, forChange: true).ToList();
         var now = DateTimeOffset.UtcNow;
         var note = new ProjectNoteEntry
         {
@@ -171,7 +172,7 @@ public sealed class ProjectLocalState
     /// </summary>
     public void UpdateNote(Guid projectId, ProjectNoteEntry updated)
     {
-        var notes = LoadNoteEntries(projectId).ToList();
+        var notes = LoadNoteEntries(projectId, forChange: true).ToList();
         var index = notes.FindIndex(note => note.Id == updated.Id);
         var normalized = new ProjectNoteEntry
         {
@@ -192,7 +193,7 @@ public sealed class ProjectLocalState
     /// </summary>
     public void DeleteNote(Guid projectId, Guid noteId)
     {
-        var notes = LoadNoteEntries(projectId).Where(note => note.Id != noteId).ToList();
+        var notes = LoadNoteEntries(projectId, forChange: true).Where(note => note.Id != noteId).ToList();
         SaveNoteEntries(projectId, notes);
     }
 
