@@ -35,7 +35,7 @@ public partial class TaskReadinessWindow : Window
             _assignees.Clear(); foreach(var person in d.AvailableAssignees) _assignees.Add(new SelectionRow(person.UserId,person.DisplayName,d.Assignees.Any(x=>x.UserId==person.UserId)));
             // Each checkbox's Tag holds its row. The save handlers read the id from it, and the
             // dirty check reads the IsSelected value that was loaded.
-            AssigneeItems.Items.Clear(); foreach(var a in _assignees) AssigneeItems.Items.Add(new System.Windows.Controls.CheckBox{Content=a.Name,IsChecked=ticks.TryGetValue(a.Id,out var was)&&was==a.IsSelected?!was:a.IsSelected,Tag=a,Margin=new Thickness(0,0,0,7)});
+            AssigneeItems.Items.Clear(); foreach(var a in _assignees) AssigneeItems.Items.Add(new System.Windows.Controls.CheckBox{Content=a.Name,IsChecked=Tick(ticks,a.Id,a.IsSelected),Tag=a,Margin=new Thickness(0,0,0,7)});
             // A label starts ticked when its id is in the task's selected label ids.
             _labels.Clear(); foreach(var label in d.ProjectLabels) _labels.Add(new LabelSelectionRow(label,d.SelectedLabelIds.Contains(label.Id)));
             RebuildLabels(ticks);
@@ -43,7 +43,12 @@ public partial class TaskReadinessWindow : Window
             _attachments.Clear(); foreach(var a in d.Attachments) _attachments.Add(a);
         }catch(Exception ex){StatusText.Text=ex.Message;}
     }
-    private void RebuildLabels(Dictionary<Guid,bool> ticks){LabelItems.Items.Clear();foreach(var l in _labels)LabelItems.Items.Add(new System.Windows.Controls.CheckBox{Content=$"{l.Label.Name}  ({l.Label.AccentHex})",IsChecked=ticks.TryGetValue(l.Label.Id,out var was)&&was==l.IsSelected?!was:l.IsSelected,Tag=l,Margin=new Thickness(0,0,0,7)});}
+    private void RebuildLabels(Dictionary<Guid,bool> ticks){LabelItems.Items.Clear();foreach(var l in _labels)LabelItems.Items.Add(LabelBox(l,Tick(ticks,l.Label.Id,l.IsSelected)));}
+    private static System.Windows.Controls.CheckBox LabelBox(LabelSelectionRow l,bool ticked)=>new(){Content=$"{l.Label.Name}  ({l.Label.AccentHex})",IsChecked=ticked,Tag=l,Margin=new Thickness(0,0,0,7)};
+    /// <summary>
+    /// The pending tick, the opposite of what was loaded, while the server still holds that loaded value.
+    /// </summary>
+    private static bool Tick(Dictionary<Guid,bool> ticks,Guid id,bool loaded)=>ticks.TryGetValue(id,out var was)&&was==loaded?!was:loaded;
     private async void SaveAssignees_Click(object sender,RoutedEventArgs e){try{var ids=new List<Guid>();foreach(var b in AssigneeItems.Items.OfType<System.Windows.Controls.CheckBox>())if(b.Tag is SelectionRow r&&b.IsChecked==true)ids.Add(r.Id);await _api.UpdateTaskAssigneesAsync(_task.Id,ids);Changed=true;await ReloadAsync();StatusText.Text="Assignees saved.";}catch(Exception ex){StatusText.Text=ex.Message;}}
     /// <summary>
     /// A blank name is rejected. The accent is sent trimmed as typed, even when blank.
@@ -121,7 +126,7 @@ public partial class TaskReadinessWindow : Window
                 // The created label stays as a ticked box and leaves the name box, so a retry after a
                 // later failure sends it again without creating it twice.
                 NewLabelNameBox.Clear();
-                LabelItems.Items.Add(new System.Windows.Controls.CheckBox{Content=$"{label.Name}  ({label.AccentHex})",IsChecked=true,Tag=new LabelSelectionRow(label,false),Margin=new Thickness(0,0,0,7)});
+                LabelItems.Items.Add(LabelBox(new LabelSelectionRow(label,false),true));
             }
             await _api.UpdateTaskAssigneesAsync(_task.Id,assigneeIds);
             // Distinct keeps duplicate ids out of the request.
