@@ -25,22 +25,22 @@ public partial class TaskReadinessWindow : Window
             // The status is cleared first so that an old message does not outlive a successful
             // reload.
             StatusText.Text=string.Empty;
-            var d=await _api.GetTaskReadinessAsync(_task.Id);
+            var readiness=await _api.GetTaskReadinessAsync(_task.Id);
             // Unsaved ticks and checklist edits outlive the reload while the server still holds the
             // values they were made on; after a save it holds the saved ones, and those show.
             var ticks=AssigneeItems.Items.OfType<System.Windows.Controls.CheckBox>().Concat(LabelItems.Items.OfType<System.Windows.Controls.CheckBox>()).Select(b=>b.Tag switch{SelectionRow r=>(r.Id,Loaded:r.IsSelected,Ticked:b.IsChecked==true),LabelSelectionRow l=>(l.Label.Id,Loaded:l.IsSelected,Ticked:b.IsChecked==true),_=>default}).Where(t=>t.Loaded!=t.Ticked).ToDictionary(t=>t.Id,t=>t.Loaded);
             var edits=_checklist.ToDictionary(row=>row.Id);
             // An available person starts ticked only if their user id appears among the current
             // assignees.
-            _assignees.Clear(); foreach(var person in d.AvailableAssignees) _assignees.Add(new SelectionRow(person.UserId,person.DisplayName,d.Assignees.Any(x=>x.UserId==person.UserId)));
+            _assignees.Clear(); foreach(var person in readiness.AvailableAssignees) _assignees.Add(new SelectionRow(person.UserId,person.DisplayName,readiness.Assignees.Any(x=>x.UserId==person.UserId)));
             // Each checkbox's Tag holds its row. The save handlers read the id from it, and the
             // dirty check reads the IsSelected value that was loaded.
             AssigneeItems.Items.Clear(); foreach(var a in _assignees) AssigneeItems.Items.Add(new System.Windows.Controls.CheckBox{Content=a.Name,IsChecked=Tick(ticks,a.Id,a.IsSelected),Tag=a,Margin=new Thickness(0,0,0,7)});
             // A label starts ticked when its id is in the task's selected label ids.
-            _labels.Clear(); foreach(var label in d.ProjectLabels) _labels.Add(new LabelSelectionRow(label,d.SelectedLabelIds.Contains(label.Id)));
+            _labels.Clear(); foreach(var label in readiness.ProjectLabels) _labels.Add(new LabelSelectionRow(label,readiness.SelectedLabelIds.Contains(label.Id)));
             RebuildLabels(ticks);
-            _checklist.Clear(); foreach(var item in d.Checklist){var row=new ChecklistRow(item);if(edits.TryGetValue(item.Id,out var old)&&old.OriginalText==item.Text&&old.OriginalIsCompleted==item.IsCompleted){row.Text=old.Text;row.IsCompleted=old.IsCompleted;}_checklist.Add(row);}
-            _attachments.Clear(); foreach(var a in d.Attachments) _attachments.Add(a);
+            _checklist.Clear(); foreach(var item in readiness.Checklist){var row=new ChecklistRow(item);if(edits.TryGetValue(item.Id,out var old)&&old.OriginalText==item.Text&&old.OriginalIsCompleted==item.IsCompleted){row.Text=old.Text;row.IsCompleted=old.IsCompleted;}_checklist.Add(row);}
+            _attachments.Clear(); foreach(var a in readiness.Attachments) _attachments.Add(a);
         }catch(Exception ex){StatusText.Text=ex.Message;}
     }
     private void RebuildLabels(Dictionary<Guid,bool> ticks){LabelItems.Items.Clear();foreach(var l in _labels)LabelItems.Items.Add(LabelBox(l,Tick(ticks,l.Label.Id,l.IsSelected)));}
