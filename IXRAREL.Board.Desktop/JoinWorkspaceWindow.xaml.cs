@@ -49,8 +49,7 @@ public partial class JoinWorkspaceWindow : Window
             // join; the catch re-enables them.
             JoinButton.IsEnabled = false;
             CodeBox.IsEnabled = false;
-            var workspace = await _api.JoinWorkspaceByCodeAsync(code);
-            JoinedWorkspace = workspace;
+            JoinedWorkspace = await _api.JoinWorkspaceByCodeAsync(code);
             DialogResult = true;
         }
         catch (Exception ex)

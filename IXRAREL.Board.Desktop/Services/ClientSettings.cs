@@ -47,8 +47,7 @@ public sealed class ClientSettings
             }
 
             // A file containing the JSON literal null deserializes to null, so defaults are used.
-            var settings = JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(SettingsPath)) ?? new ClientSettings();
-            return settings;
+            return JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(SettingsPath)) ?? new ClientSettings();
         }
         catch
         {
